@@ -1,0 +1,8 @@
+using RabbitMQ.Client;
+
+namespace Core.RabbitMqTransport;
+
+public interface IRmqConnectionProvider
+{
+    IConnection GetConnection();
+}

@@ -1,0 +1,6 @@
+namespace Core.Serialization;
+
+public interface IJsonObjectConverter<T>
+{
+    T Deserialize(string json);
+}

@@ -1,0 +1,3 @@
+using Core.RabbitMqTransport.Migrations;
+
+await new MigrationRunner().Run();

@@ -90,12 +90,19 @@ public class MigrationRunner
         // diff for the same reason.
         currentBindings = currentBindings.Where(o => !string.IsNullOrWhiteSpace(o.Source)).ToImmutableArray();
 
-        // Comparers match on name and the durable and auto-delete flags, so an item that exists
-        // with different flags counts as both missing and extra: it is deleted and then declared
-        // again.
+        // Comparers match queues and exchanges on name and the durable and auto-delete flags (and
+        // an exchange's type), and bindings on both ends and the routing key, so an item that
+        // exists with different flags counts as both missing and extra: it is deleted and then
+        // declared again.
         var queuesToBeAdded = definition.Queues.Except(currentQueues, new QueueComparer()).ToImmutableArray();
         var exchangesToBeAdded = definition.Exchanges.Except(currentExchanges, new ExchangeComparer()).ToImmutableArray();
-        var bindingsToBeAdded = definition.Bindings.Except(currentBindings, new BindingComparer()).ToImmutableArray();
+        // Deleting a queue or exchange that is declared again drops its bindings, so those count as
+        // missing too.
+        var bindingsToBeAdded = definition.Bindings
+                                          .Except(currentBindings.Where(o => !queuesToBeAdded.Any(q => q.Name == o.Destination)
+                                                                             && !exchangesToBeAdded.Any(e => e.Name == o.Source || e.Name == o.Destination)),
+                                                  new BindingComparer())
+                                          .ToImmutableArray();
 
         // Exclusive queues, the bindings pointing at them and the exchanges those bindings come
         // from are kept out of deletion even when absent from the definition.

@@ -17,9 +17,8 @@ public class BindingComparer : IEqualityComparer<Binding>
 {
     public bool Equals(Binding? x, Binding? y)
     {
-        // The routing key is not compared, so two bindings differing only in routing key count as
-        // the same binding.
-        return  x!.Source == y!.Source && x.Destination == y.Destination && x.DestinationType == y.DestinationType;
+        // The routing key is part of what a binding is, so bindings differing only in it are two.
+        return  x!.Source == y!.Source && x.Destination == y.Destination && x.DestinationType == y.DestinationType && x.RoutingKey == y.RoutingKey;
     }
 
     public int GetHashCode(Binding? obj)

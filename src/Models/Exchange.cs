@@ -14,12 +14,12 @@ public class Exchange
 public class ExchangeComparer : IEqualityComparer<Exchange>
 {
     /// <summary>
-    /// Exchange type is not compared, so changing only the type in the definition triggers no
+    /// Exchange type is compared, so changing only the type in the definition triggers a
     /// redeclare.
     /// </summary>
     public bool Equals(Exchange? x, Exchange? y)
     {
-        return x!.Name == y!.Name && x.AutoDelete == y.AutoDelete && x.Durable == y.Durable;
+        return x!.Name == y!.Name && x.AutoDelete == y.AutoDelete && x.Durable == y.Durable && x.Type == y.Type;
     }
 
     public int GetHashCode(Exchange? obj)

@@ -29,4 +29,28 @@ public class MigrationRunnerTests
                       "queue log durable=True"],
                      await State());
     }
+
+    [Fact]
+    public async Task Run_TellsBindingsApartByRoutingKeyAndExchangesByType()
+    {
+        object[] queues = [Q("orders"), Q("audit")];
+        await Run(Definition(queues,
+                             [E("shop"), E("shop.audit", "fanout")],
+                             [B("shop", "orders", key: "order.created"), B("shop", "orders", key: "order.paid"), B("shop.audit", "audit")]));
+        Assert.Contains("binding shop -> queue orders 'order.created'", await State());
+        Assert.Contains("binding shop -> queue orders 'order.paid'", await State());
+
+        await Run(Definition(queues,
+                             [E("shop"), E("shop.audit")],
+                             [B("shop", "orders", key: "order.created"), B("shop", "orders", key: "order.*"), B("shop.audit", "audit")]));
+
+        Assert.Equal(["binding shop -> queue orders 'order.*'",
+                      "binding shop -> queue orders 'order.created'",
+                      "binding shop.audit -> queue audit ''",
+                      "exchange shop topic",
+                      "exchange shop.audit topic",
+                      "queue audit durable=True",
+                      "queue orders durable=True"],
+                     await State());
+    }
 }

@@ -37,8 +37,9 @@ public class MigrationRunnerTests
         await Run(Definition(queues,
                              [E("shop"), E("shop.audit", "fanout")],
                              [B("shop", "orders", key: "order.created"), B("shop", "orders", key: "order.paid"), B("shop.audit", "audit")]));
-        Assert.Contains("binding shop -> queue orders 'order.created'", await State());
-        Assert.Contains("binding shop -> queue orders 'order.paid'", await State());
+        string[] state = await State();
+        Assert.Contains("binding shop -> queue orders 'order.created'", state);
+        Assert.Contains("binding shop -> queue orders 'order.paid'", state);
 
         await Run(Definition(queues,
                              [E("shop"), E("shop.audit")],

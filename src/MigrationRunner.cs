@@ -19,6 +19,9 @@ using Models;
 /// </summary>
 public class MigrationRunner
 {
+    // Built-in exchanges: "amq." plus a word at the start of the name.
+    private static readonly Regex _builtInExchange = new("^amq\\.\\w+");
+
     private readonly IConfiguration _configuration;
     private readonly bool _quiet;
     private readonly bool _dry;
@@ -80,10 +83,10 @@ public class MigrationRunner
 
         IReadOnlyCollection<Queue> currentQueues     = await _managementClient.GetAllQueues();
         IReadOnlyCollection<Binding> currentBindings = await _managementClient.GetAllBindings();
-        // Built-in exchanges matching "amq." plus a word, and the nameless default exchange, are
-        // dropped so they are never scheduled for deletion or counted in validation.
+        // Built-in exchanges and the nameless default exchange are dropped so they are never
+        // scheduled for deletion; validation accepts built-in exchanges as binding ends.
         IReadOnlyCollection<Exchange> currentExchanges = (await _managementClient.GetAllExchanges())
-                                                        .Where(o => !Regex.IsMatch(o.Name, "amq.\\w+"))
+                                                        .Where(o => !_builtInExchange.IsMatch(o.Name))
                                                         .Where(o => !string.IsNullOrWhiteSpace(o.Name))
                                                         .ToImmutableArray();
         // Bindings with an empty source come from the default exchange and are left out of the
@@ -222,7 +225,8 @@ public class MigrationRunner
     }    
     
     /// <summary>
-    /// Throws on the first binding whose source exchange or destination is missing from the result;
+    /// Throws on the first binding whose source exchange or destination is missing from the result
+    /// and is not a built-in exchange;
     /// queues and exchanges with no binding only produce a warning.
     /// </summary>
     private void ValidateAndThrowIfInvalid(ImmutableArray<Binding> resultBindings, ImmutableArray<Queue> resultQueues, ImmutableArray<Exchange> resultExchanges)
@@ -234,12 +238,12 @@ public class MigrationRunner
                 case "queue" when !resultQueues.Any(o => o.Name == binding.Destination):
                     throw new ArgumentException($"Destination queue is not defined for queue binding {binding.Source} -> {binding.Destination}");
                 case "queue":
-                    if (resultExchanges.Any(o => o.Name == binding.Source)) continue;
+                    if (resultExchanges.Any(o => o.Name == binding.Source) || _builtInExchange.IsMatch(binding.Source)) continue;
                     throw new ArgumentException($"Source exchange is not defined for queue binding {binding.Source} -> {binding.Destination}");
-                case "exchange" when !resultExchanges.Any(o => o.Name == binding.Destination):
+                case "exchange" when !resultExchanges.Any(o => o.Name == binding.Destination) && !_builtInExchange.IsMatch(binding.Destination):
                     throw new ArgumentException($"Destination exchange is not defined for exchange binding {binding.Source} -> {binding.Destination}");
                 case "exchange":
-                    if (resultExchanges.Any(o => o.Name == binding.Source)) continue;
+                    if (resultExchanges.Any(o => o.Name == binding.Source) || _builtInExchange.IsMatch(binding.Source)) continue;
                     throw new ArgumentException($"Source exchange is not defined for exchange binding {binding.Source} -> {binding.Destination}");
             }
         }

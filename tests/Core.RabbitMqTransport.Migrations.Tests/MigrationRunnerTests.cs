@@ -18,9 +18,12 @@ public class MigrationRunnerTests
 
         await Run(Definition([Q("billing"), Q("log")],
                              [E("billing.in"), E("log.all", "fanout")],
-                             [B("billing.in", "billing", key: "invoice.*"), B("billing.in", "log.all", "exchange", "#"), B("log.all", "log")]));
+                             [B("billing.in", "billing", key: "invoice.*"), B("billing.in", "log.all", "exchange", "#"), B("log.all", "log"),
+                              B("amq.topic", "billing", key: "news.#"), B("amq.direct", "amq.fanout", "exchange", "log")]));
 
-        Assert.Equal(["binding billing.in -> exchange log.all '#'",
+        Assert.Equal(["binding amq.direct -> exchange amq.fanout 'log'",
+                      "binding amq.topic -> queue billing 'news.#'",
+                      "binding billing.in -> exchange log.all '#'",
                       "binding billing.in -> queue billing 'invoice.*'",
                       "binding log.all -> queue log ''",
                       "exchange billing.in topic",
